@@ -135,7 +135,7 @@ namespace EvveLix
                 string sPath = oAssembly.Location;
 
                 // Get Directory
-                int iPos = sPath.LastIndexOf('\\');
+                int iPos = sPath.LastIndexOf(Path.DirectorySeparatorChar);
 
                 if (iPos != -1)
                 {
@@ -145,7 +145,9 @@ namespace EvveLix
                 CultureInfo oCultureInfo = new CultureInfo("en-US");
                 DateTime oDate = System.DateTime.Now;
 
-                sPath += "\\log\\";
+                sPath = Path.Combine(sPath, "log");
+                Directory.CreateDirectory(sPath);
+                sPath += Path.DirectorySeparatorChar;
 
                 sPath += oDate.ToString("yyyyMMdd", oCultureInfo);
 

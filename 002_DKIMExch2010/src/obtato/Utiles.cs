@@ -867,7 +867,7 @@ namespace EvveLix
             sb.Remove(24, 3);
             sb.Insert(24, s2);
 
-            if (style == MailStyle.NormalStyle)
+            if (style == MailStyle.EASendMailStyle)
             {
                 return string.Format("<{0}@{1}>", sb.ToString(), computerName);
             }
@@ -1011,7 +1011,7 @@ namespace EvveLix
         public static string EncodeFileName(string fileName, string charset, HeaderEncodingType encodingType)
         {
             HeaderEncodingType type = encodingType;
-            if (type == HeaderEncodingType.EncodingUseDefault)
+            if (type == HeaderEncodingType.EncodingAuto)
                 type = NeedToEncode(fileName) ? HeaderEncodingType.EncodingBase64 : HeaderEncodingType.EncodingNone;
 
             if (type == HeaderEncodingType.EncodingNone)
