@@ -114,6 +114,19 @@ namespace DKIMExch2010.Tests
 			Assert.Contains("[Error] - ", File.ReadAllText(LogFile));
 		}
 
+		[Fact]
+		public void HexAndUUCodingTakeAnyInput()
+		{
+			// Characters above 0x7FFF, as in a computer name of CJK characters
+			Assert.Equal("pc9f8d", Utilites.EncodeHex("pc\u9F8D"));
+
+			// UU data that ends with a line feed
+			byte[] arData = Encoding.ASCII.GetBytes("#0V%T\n");
+			byte[] arDecoded = new byte[6];
+			Utilites.DecodeUU(arData, 0, arData.Length, ref arDecoded);
+			Assert.Equal("Cat", Encoding.ASCII.GetString(arDecoded, 0, 3));
+		}
+
 		// Writes DKIMSettings.xml beside the agent and starts a new log
 		private static void Settings(string strLogLevel, string strEntries)
 		{

@@ -525,8 +525,11 @@ namespace EvveLix
 			Stream ms = item.GetMimeReadStream();
 
 			byte[] buf = new byte[ ms.Length ];
+			int nRead = 0, n;
 
-			ms.Read( buf, 0, buf.Length );
+			// Read may return fewer bytes than asked for
+			while( nRead < buf.Length && ( n = ms.Read( buf, nRead, buf.Length - nRead ) ) > 0 )
+				nRead += n;
 
 			ms.Close();
 

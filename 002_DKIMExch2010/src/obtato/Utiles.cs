@@ -533,7 +533,8 @@ namespace EvveLix
                     }
                     else if ((c == '\r') || (c == '\n'))
                     {
-                        p++;
+                        if (p < pEnd)
+                            p++;
                         if (p.GetByte() == 0)
                             break;
                         else
@@ -685,7 +686,7 @@ namespace EvveLix
                 else
                 {
 
-                    j = System.Convert.ToInt16(c);
+                    j = System.Convert.ToInt32(c);
                     sb.Append(j.ToString("x4"));
                 }
             }
