@@ -571,10 +571,9 @@ namespace EvveLix
 
         public static int DecodeBase64(byte[] dataToDecode, int startIndex, int dataLen, ref byte[] dataDecoded)
         {
-            int iReadyBytes = 0;
             int i, j;
             int cbRemained;
-            int iFuck = 0;
+            int numBytesDecoded;
             byte[] group;
             byte[] decoded;
 
@@ -582,8 +581,7 @@ namespace EvveLix
 
             if (dataLen < 3)
             {
-                iFuck = 0;
-                return iFuck;
+                return 0;
             }
 
             byte[] dataToDecode1 = null;
@@ -591,24 +589,23 @@ namespace EvveLix
             cbRemained = Utilites._SetDecodeBuffer(dataToDecode, startIndex, dataLen, ref dataToDecode1);
             if (cbRemained < 3)
             {
-                iFuck = 0;
-                return iFuck;
+                return 0;
             }
             dataToDecode1 = new byte[cbRemained];
             cbRemained = Utilites._SetDecodeBuffer(dataToDecode, startIndex, dataLen, ref dataToDecode1);
             for (j = 0; dataToDecode1[cbRemained - j - 1] == '='; ++j)
                 ;
-            iFuck = (cbRemained * 3) / 4 - j;
+            numBytesDecoded = (cbRemained * 3) / 4 - j;
 
             dataToDecode = dataToDecode1;
 
             if (dataDecoded == null)
-                return iFuck;
+                return numBytesDecoded;
 
-            int ii;
-            ii = 0;
-            int iii;
-            iii = 0;
+            int srcIndex;
+            srcIndex = 0;
+            int destIndex;
+            destIndex = 0;
 
             group = new byte[4];
             decoded = new byte[3];
@@ -616,22 +613,22 @@ namespace EvveLix
 
             for (i = 0; i < (cbRemained / 4) - 1; i++)
             {
-                System.Buffer.BlockCopy(dataToDecode, ii, group, 0, 4);
+                System.Buffer.BlockCopy(dataToDecode, srcIndex, group, 0, 4);
 
                 _decodeQuantum(group, decoded);
-                ii += 4;
-                System.Buffer.BlockCopy(decoded, 0, dataDecoded, iii, 3); iii += 3;
+                srcIndex += 4;
+                System.Buffer.BlockCopy(decoded, 0, dataDecoded, destIndex, 3); destIndex += 3;
             }
 
             //critical part
             group = new byte[4];
-            System.Buffer.BlockCopy(dataToDecode, ii, group, 0, 4);
+            System.Buffer.BlockCopy(dataToDecode, srcIndex, group, 0, 4);
             _decodeQuantum(group, decoded);
             for (i = 0; i < (3 - j); i++)
             {
-                dataDecoded[i + iii] = decoded[i];
+                dataDecoded[i + destIndex] = decoded[i];
             }
-            return iFuck;
+            return numBytesDecoded;
         }
 
         public static int DecodeBase64(byte[] dataToDecode, ref byte[] dataDecoded)
@@ -981,7 +978,7 @@ namespace EvveLix
                     && ch != 13
                     && ch != 10
                     && ch != 9
-                    && ch != (byte)' ');
+                    && ch != ' ');
             }
             else if (encodingType == QuotedPrintableEncodingType.EncodingHeader)
             {
@@ -1341,8 +1338,8 @@ namespace EvveLix
             uint data;
             int i;
 
-            data = (uint)((((int)dataToEncode[0]) << 16) +
-                (((int)dataToEncode[1]) << 8) + dataToEncode[2]);
+            data = (uint)((dataToEncode[0] << 16) +
+                (dataToEncode[1] << 8) + dataToEncode[2]);
 
             for (i = 3; i >= 0; i--)
             {
@@ -1691,8 +1688,8 @@ namespace EvveLix
                 string sztmp = "";
                 byte ch = dataToEncode[j];
 
-                if (ch == (byte)'=' || ch > 126
-                    || (ch < 32 && ch != 13 && ch != 10 && ch != 9 && ch != (byte)' '))
+                if (ch == '=' || ch > 126
+                    || (ch < 32 && ch != 13 && ch != 10 && ch != 9 && ch != ' '))
                 {
                     sztmp = string.Format("={0}", ch.ToString("X2"));
                     tmpString.append(sztmp);
@@ -1703,7 +1700,7 @@ namespace EvveLix
                     {
                         if (j > 0 && j < len - 1)
                         {
-                            if (dataToEncode[j + 1] == (byte)'.')
+                            if (dataToEncode[j + 1] == '.')
                             {
                                 tmpString.append((dataToEncode[j]));
                                 j++;
@@ -1738,7 +1735,7 @@ namespace EvveLix
                 oldsize = tmpString.size() - i;
                 j = (nwrite) < (numberToBreak + lenbreak) ? (nwrite) : (numberToBreak + lenbreak);
 
-                if (tmpString.getByte(i) == (int)'.')
+                if (tmpString.getByte(i) == '.')
                 {
                     tmpString.erase(i, 1);
                     tmpString.insert(i, "=2E");
@@ -1763,7 +1760,6 @@ namespace EvveLix
                     bool bret = true;
                     do
                     {
-                        wrbuf.ToString();
                         int pos = wrbuf.find('\r');
 
                         if (pos == -1)
