@@ -381,8 +381,7 @@ namespace EvveLix
                     oSigner.AppendLog(strGeneralHdr);
                 }
                 
-                SenderRule oSenderRule = null;
-                oSenderRule = oSigner.GetRuleByHeader(strGeneralHdr);
+                SenderRule oSenderRule = oSigner.GetRuleByHeader(strGeneralHdr);
 
                 if (oSenderRule != null)
                 {
@@ -423,8 +422,7 @@ namespace EvveLix
 
                 if( log_level > 0 )
                 {
-                    if (log_level > 0)
-                        oSigner.AppendLog(string.Format("[Status] - Sender/From: {0}\r\n", strSender));
+                    oSigner.AppendLog(string.Format("[Status] - Sender/From: {0}\r\n", strSender));
                 }
 
 

@@ -163,11 +163,7 @@ namespace EvveLix
 
         public byte getByte(int index)
         {
-			char c = this._s[index];
-
-			byte result = Convert.ToByte( c );
-
-            return result;
+            return Convert.ToByte( this._s[index] );
         }
 
         public override string ToString()
