@@ -186,7 +186,7 @@ namespace EADKIMMgrObjLib
 			oRsa.Init(true, oKey);
 			oRsa.BlockUpdate(arHeader, 0, arHeader.Length);
 
-			byte[] arSign = Utilites.EncodeBase64(oRsa.GenerateSignature(), 76, Utilites.CRLFTAB);
+			byte[] arSign = Utilites.EncodeBase64(oRsa.GenerateSignature(), Utilites.WrapLineAt, Utilites.CRLFTAB);
 
 			strSignature = "DKIM-Signature: " + strSignature + Encoding.ASCII.GetString(arSign).TrimEnd() + "\r\n";
 
